@@ -4,7 +4,6 @@ using System.Data;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 
-using Activatar;
 using FirebirdSql.Data.FirebirdClient;
 using ILVSLib;
 using ILVSLib.Datastores;
