@@ -545,8 +545,8 @@ $"UNION select i.WPGID, cast({GuidToStr(new Guid(ProjGID))} as char(16) characte
         public override bool ProjCodeExists(Guid projGID, string projCode)
         {
             var dt = Datastore.CreateAndLoadDatatable("Proj", $"Select ProjGID From alcPMProjects Where (ProjGID <> '{projGID}') and (ProjCode = '{SqlStr(projCode)}')");
-            // True only when exactly one other project has this code.
-            return dt.Rows.Count == 1;
+            // True when any other project has this code.
+            return dt.Rows.Count > 0;
         }
         public override void UpdateProjectFlags(string ProjGID, string ProjFlags)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using ILVSLib.Datastores;
 using ILVSLib.DataStores;
@@ -29,6 +30,11 @@ namespace bzprcHost.Tests
             Datastore.ExecMultipleScripts(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "estimating.sql")));
         }
 
+        public DataTable Query(string sql, params object[] values)
+        {
+            return Datastore.CreateAndLoadDatatable("q", sql, null, values);
+        }
+
         public void Insert(string table, params object[] values)
         {
             var prms = new string[values.Length];
@@ -51,6 +57,17 @@ namespace bzprcHost.Tests
             Insert("product_data", b + 4, "Heading", "", "H", 0);
             Insert("product_data", b + 5, "Structure", "item", "S", 1);
             for (int i = 1; i <= 5; i++) Insert("product_link", b + i, b + i, id, i <= 2 ? b + 1 : b + 2, i);
+        }
+
+        /// <summary>
+        /// A measurement of the project linked to wpGID with value.
+        /// </summary>
+        public Guid AddMeasurement(Guid projGID, Guid wpGID, double value, int type = 0, Guid owner = default(Guid))
+        {
+            var gid = Guid.NewGuid();
+            Insert("alcPMMeasurements", projGID, gid, 1, "Measurement", Guid.Empty, Guid.Empty, owner, 0, type, "");
+            Insert("alcPMMeasurementWPs", projGID, gid, wpGID, value);
+            return gid;
         }
     }
 }
