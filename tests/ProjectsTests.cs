@@ -236,6 +236,37 @@ namespace bzprcHost.Tests
         }
 
         [Fact]
+        public void ImportProjectCopiesTheOriginalEstimatesProject()
+        {
+            db.AddEstimate(7);
+            var original = OpenEstimate();
+            var msrmnt = db.AddMeasurement(new Guid(original.ProjGID), WP(3, 73), 4.5);
+            db.AddEstimate(9);
+            db.Insert("WBS_COPY", 9, 73, 93);
+            // 71 is both a cost centre and a product of estimate 7: no single match, not copied.
+            db.Insert("WBS_COPY", 9, 71, 91);
+            db.Spec.ServiceSpecificFlags = "EstimateId=9;OriginalId=7";
+
+            Assert.True(new bzprcProjectsHostServices(db.Spec).ImportProject(Guid.NewGuid(), "", ""));
+
+            var copied = db.Query("Select WPGID, bzprcId From alcPMWPsInterfaceToBzprc Where bzprcEstimateId = 9").Rows.Cast<DataRow>().Single();
+            Assert.Equal(WP(3, 73), copied["WPGID"]);
+            Assert.Equal(93, copied["bzprcId"]);
+            var svc = OpenEstimate("EstimateId=9");
+            var tree = svc.LoadWBSMeasurementsTree(Guid.NewGuid(), null).Rows.Cast<DataRow>().ToList();
+            var product = tree.Single(r => (string)r["WPDescr"] == "Subcontract");
+            Assert.Equal(4.5, product["Qnt"]);
+            var m = tree.Single(r => r["MSRMNTGID"].Equals(msrmnt));
+            Assert.Equal(product["WPGID"], m["ObjParentGID"]);
+            Assert.Equal(4.5, m["Qnt"]);
+
+            db.Spec.ServiceSpecificFlags = "EstimateId=9;OriginalId=7";
+            var ex = Assert.Throws<Exception>(() => new bzprcProjectsHostServices(db.Spec).ImportProject(Guid.NewGuid(), "", ""));
+            Assert.Equal("ProjectCodeAlreadyExists", ex.Message);
+            Assert.Equal(2L, db.Query("Select Count(*) From alcPMProjects").Rows[0][0]);
+        }
+
+        [Fact]
         public void CallsThatNeedTheEstimateThrowWithoutIt()
         {
             Assert.Throws<Exception>(() => OpenEstimate(""));
