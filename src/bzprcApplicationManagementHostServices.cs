@@ -252,7 +252,7 @@ namespace bzprcHost
             // A null ULLA is replaced by DateTime.MinValue, so users never seen alive count as
             // idle; Abs also drops rows stamped more than 2 minutes in the future.
             String sqlUsers = "Select ULGID From alcUL Where Abs(Datediff(MINUTE,COALESCE(ULLA,CAST('{0}' as TIMESTAMP)),current_timestamp(0))) > 2";
-            String sqlUsers1 = String.Format(sqlUsers, DateTime.MinValue.Date);
+            String sqlUsers1 = String.Format(System.Globalization.CultureInfo.InvariantCulture, sqlUsers, DateTime.MinValue.Date);
             // Locks are deleted before the users, because the subquery finds the idle users
             // through alcUL.
             String sql = String.Format("Delete From alcObjectsInUse Where UserId in ({0}) GO\r Delete From alcUL Where ULGID in ({0})", sqlUsers1);
