@@ -84,11 +84,21 @@ namespace ILVSLib.Datastores
         /// </summary>
         FbCommand Command(string sql, object txn, object[] values)
         {
-            var t = (txn as FbTransaction) ?? m_CurTxn;
-            var cmd = new FbCommand(GuidText.Replace(sql, "x'$1$2$3$4$5'"), t != null ? t.Connection : Connection, t);
+            var cmd = new FbCommand(GuidText.Replace(sql, "x'$1$2$3$4$5'"));
+            Join(cmd, txn);
             for (int i = 0; i < values.Length; i++)
                 cmd.Parameters.AddWithValue("@p" + i, values[i]);
             return cmd;
+        }
+
+        /// <summary>
+        /// Puts cmd in txn, else in the current transaction, else on the datastore's connection.
+        /// </summary>
+        void Join(FbCommand cmd, object txn)
+        {
+            var t = (txn as FbTransaction) ?? m_CurTxn;
+            cmd.Connection = t != null ? t.Connection : Connection;
+            cmd.Transaction = t;
         }
 
         public bool TableExists(string name)
@@ -160,12 +170,8 @@ namespace ILVSLib.Datastores
         public void UpdateDB(DataTable dt, string table, object commands, object txn = null)
         {
             var da = (FbDataAdapter)commands;
-            var t = (txn as FbTransaction) ?? m_CurTxn;
             foreach (var cmd in new[] { da.InsertCommand, da.UpdateCommand, da.DeleteCommand })
-            {
-                cmd.Connection = t != null ? t.Connection : Connection;
-                cmd.Transaction = t;
-            }
+                Join(cmd, txn);
             da.Update(dt);
         }
 

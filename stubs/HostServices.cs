@@ -279,9 +279,13 @@ namespace HostServices
         protected void AutoUserLogIn(string code)
         {
             var dt = ControlAccessDatastore.CreateAndLoadDatatable("users", "Select UserGID From alcAMUsers Where UserCode = @p0", null, code);
-            var gid = dt.Rows.Count == 0 ? Guid.NewGuid() : (Guid)dt.Rows[0][0];
-            if (dt.Rows.Count == 0)
+            Guid gid;
+            if (dt.Rows.Count > 0) gid = (Guid)dt.Rows[0][0];
+            else
+            {
+                gid = Guid.NewGuid();
                 ControlAccessDatastore.ExecScript("Insert Into alcAMUsers (UserGID, UserCode, UserName) Values (@p0, @p1, @p2)", null, gid, code, code);
+            }
             ilLIB.AppFlags.UserGID = gid.ToString();
             UserLogin(gid.ToString(), true);
         }

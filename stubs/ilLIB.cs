@@ -16,7 +16,7 @@ namespace ILVSLib
             foreach (var token in (text ?? "").Split(new[] { sep }, StringSplitOptions.None))
             {
                 var i = token.IndexOf('=');
-                if (i >= 0 && IsEqual(token.Substring(0, i).Trim(), name.Trim()))
+                if (IsToken(token, name))
                     return token.Substring(i + 1).Trim();
             }
             return "";
@@ -32,7 +32,7 @@ namespace ILVSLib
             foreach (var token in (text ?? "").Split(new[] { sep }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var i = token.IndexOf('=');
-                if (i >= 0 && IsEqual(token.Substring(0, i).Trim(), name.Trim()))
+                if (IsToken(token, name))
                 {
                     tokens.Add(token.Substring(0, i + 1) + value);
                     found = true;
@@ -41,6 +41,15 @@ namespace ILVSLib
             }
             if (!found) tokens.Add(name + "=" + value);
             return string.Join(sep, tokens);
+        }
+
+        /// <summary>
+        /// Whether token is name=value for name, ignoring case.
+        /// </summary>
+        static bool IsToken(string token, string name)
+        {
+            var i = token.IndexOf('=');
+            return i >= 0 && IsEqual(token.Substring(0, i).Trim(), name.Trim());
         }
 
         public static int s2i(string text, int def)
