@@ -61,7 +61,7 @@ namespace bzprcHost
         /// </summary>
         protected override ApplicationMode AppMode { get { return (ApplicationMode)btGlobalStructures; } }
 
-        string dtIntfc = "alcPMWPsInterfaceToBzprc";
+        string intfcTableName = "alcPMWPsInterfaceToBzprc";
 
         static string SqlStr(object value)
         {
@@ -174,55 +174,55 @@ namespace bzprcHost
         #region Updating WPs
         public override void UpdateWPsTable(Guid operationId)
         {
-            var dtIntegface = Datastore.CreateAndLoadDatatable(dtIntfc,
-                $"Select * From {dtIntfc} Where bzprcId = 0");
+            var dtInterface = Datastore.CreateAndLoadDatatable(intfcTableName,
+                $"Select * From {intfcTableName} Where bzprcId = 0");
             if (WBSMode == WBS_WBSMode)
             {
                 // Deletes first, then adds. If the estimate has no cost centres, the Not In list
                 // is empty and every cost-centre WP of this estimate is removed, together with its
                 // measurement links.
                 Datastore.ExecScript(
-                    $"Delete From {dtIntfc} Where (bzprcType = 0) and (bzprcEstimateId = {EstimateId}) and (bzprcId Not In ({bzprcCostCenters(true)}))");
+                    $"Delete From {intfcTableName} Where (bzprcType = 0) and (bzprcEstimateId = {EstimateId}) and (bzprcId Not In ({bzprcCostCenters(true)}))");
                 // Product WPs use bzprcType 1 to 9. 0 marks cost centres and 10 marks global
                 // structures, so this range keeps the three kinds apart.
                 Datastore.ExecScript(
-                    $"Delete From {dtIntfc} Where (bzprcType > 0) and (bzprcType < {btGlobalStructures}) and (bzprcEstimateId = {EstimateId}) " +
+                    $"Delete From {intfcTableName} Where (bzprcType > 0) and (bzprcType < {btGlobalStructures}) and (bzprcEstimateId = {EstimateId}) " +
                     $"and (bzprcId Not In ({bzprcProducts(true)}))");
-                AddBzprcItems(dtIntegface, Datastore.CreateAndLoadDatatable("temp", bzprcCostCenters(false)), true);
-                AddBzprcItems(dtIntegface, Datastore.CreateAndLoadDatatable("temp", bzprcProducts(false)), false);
+                AddBzprcItems(dtInterface, Datastore.CreateAndLoadDatatable("temp", bzprcCostCenters(false)), true);
+                AddBzprcItems(dtInterface, Datastore.CreateAndLoadDatatable("temp", bzprcProducts(false)), false);
             }
             else if (WBSMode == GlobalStructures_WBSMode)
             {
                 // In global-structures mode only type 10 rows are reconciled. Cost-centre and
                 // product rows of the same estimate are left as they are.
                 Datastore.ExecScript(
-                    $"Delete From {dtIntfc} Where (bzprcType = {btGlobalStructures}) and (bzprcEstimateId = {EstimateId}) and (bzprcId Not In ({bzprcGlobalStructures(true)}))");
-                AddBzprcItems(dtIntegface,Datastore.CreateAndLoadDatatable("temp",bzprcGlobalStructures(false)), true);
+                    $"Delete From {intfcTableName} Where (bzprcType = {btGlobalStructures}) and (bzprcEstimateId = {EstimateId}) and (bzprcId Not In ({bzprcGlobalStructures(true)}))");
+                AddBzprcItems(dtInterface,Datastore.CreateAndLoadDatatable("temp",bzprcGlobalStructures(false)), true);
             }
             // Runs after the stale interface rows are deleted, so measurement links to a removed
             // WP are dropped with it. New WPs added above have fresh GUIDs and cannot have links
             // yet, so saving them afterwards loses nothing.
             Datastore.ExecScript($"Delete From alcPMMeasurementWPs Where (ProjGID = {GuidToStr(new Guid(ProjGID))}) " +
-                $"and (WPGID Not In (Select WPGID From {dtIntfc} Where (bzprcEstimateId = {EstimateId})))");
+                $"and (WPGID Not In (Select WPGID From {intfcTableName} Where (bzprcEstimateId = {EstimateId})))");
 
             // Skipped when nothing was added. The WPGID key lets the generated commands insert the
             // new rows.
-            if (dtIntegface.Rows.Count > 0)
-                Datastore.UpdateDB(dtIntegface, dtIntfc, Datastore.GetCommands(dtIntegface, dtIntfc, "WPGID"));            
+            if (dtInterface.Rows.Count > 0)
+                Datastore.UpdateDB(dtInterface, intfcTableName, Datastore.GetCommands(dtInterface, intfcTableName, "WPGID"));            
         }
         string bzprcCostCenters(bool isDelete)
         {
             // With isDelete the query returns every current id, for use in a Not In check. Without
             // it, ids already in the interface table are left out, so only new items are returned
             // for insertion.
-            var mid = isDelete ? "" : $" and (c.COS_ID Not In (Select bzprcId From {dtIntfc} Where (bzprcType = {btCostCenter}) and (bzprcEstimateId = {EstimateId})))";
+            var mid = isDelete ? "" : $" and (c.COS_ID Not In (Select bzprcId From {intfcTableName} Where (bzprcType = {btCostCenter}) and (bzprcEstimateId = {EstimateId})))";
             return $"select c.COS_ID AS Id from costcentres c where c.COS_QLINKCODE = {EstimateId} " + mid;
         }
         string bzprcProducts(bool isDelete)
         {
             // Same pattern as the cost centres. The insert form also returns EntryType, which
             // AddBzprcItems stores as bzprcType.
-            var mid = isDelete ? "" : $" and (l.PLK_ID Not In (Select bzprcId From {dtIntfc} Where (bzprcType > 0) and (bzprcType < {btGlobalStructures}) and (bzprcEstimateId = {EstimateId})))";
+            var mid = isDelete ? "" : $" and (l.PLK_ID Not In (Select bzprcId From {intfcTableName} Where (bzprcType > 0) and (bzprcType < {btGlobalStructures}) and (bzprcEstimateId = {EstimateId})))";
             if (isDelete) return "select l.PLK_ID as Id from product_data p join product_link l on l.plk_recordlink = p.prd_recordlink where " + ProductsFilter + mid;
             else return "select l.PLK_ID as Id, p.prd_recordlink as PrdId, " +
                     "(CASE  WHEN p.PRD_ENTRYTYPE = 'I' THEN 1 WHEN p.PRD_ENTRYTYPE = 'P' THEN 2 WHEN p.PRD_ENTRYTYPE = 'S' THEN 3 ELSE 0 END) AS EntryType " +
@@ -232,7 +232,7 @@ namespace bzprcHost
         {
             // Same pattern as the cost centres, limited to the top-level structures matched by
             // GlobalStructuresFilter.
-            var mid = isDelete ? "" : $" and (PRV_ID Not In (Select bzprcId From {dtIntfc} Where (bzprcType = {btGlobalStructures}) and (bzprcEstimateId = {EstimateId})))";
+            var mid = isDelete ? "" : $" and (PRV_ID Not In (Select bzprcId From {intfcTableName} Where (bzprcType = {btGlobalStructures}) and (bzprcEstimateId = {EstimateId})))";
             return $"Select PRV_ID as Id From product_view Where " + GlobalStructuresFilter + mid;
         }
         /// <summary>
@@ -266,7 +266,7 @@ namespace bzprcHost
         {
             // One row per linked measurement, attached under its WP through ObjParentGID. GEN_UUID
             // gives each row a fresh id on every load. Rows linked to the empty WP are excluded.
-            var msc =
+            var sql =
                 "Select GEN_UUID() as WPGID, cast(MSRMNTDescr as varchar(500)) as WPDescr, cast('' as varchar(10)) as WPUnit, cast('' as varchar(50)) as WPCode, " +
                 "WPGID as ObjParentGID, cast('00MM' as varchar(4)) as ObjType, " +
                 $"cast(({m_MsrmntNoBase} + MSRMNTId) as integer) as ObjPos, Value_ as Qnt, " +
@@ -278,8 +278,8 @@ namespace bzprcHost
                 $"Where (alcPMMeasurements.MSRMNTOwnerGID = {GuidToStr(MSRMNTOwnerGID)}) and " +
                 $"(ProjGID = {GuidToStr(new Guid(ProjGID))}) and (WPGID <> '{Guid.Empty}') ";
             // When prms is given, only that single measurement is returned.
-            if (prms != null) msc += $" and (alcPMMeasurements.MSRMNTGID = '{SqlStr(prms)}') ";
-            return Datastore.CreateAndLoadDatatable(DataItem.diLoadMsrmnts.ToString(), msc,txn);
+            if (prms != null) sql += $" and (alcPMMeasurements.MSRMNTGID = '{SqlStr(prms)}') ";
+            return Datastore.CreateAndLoadDatatable(DataItem.diLoadMsrmnts.ToString(), sql,txn);
         }
         string WBS_LoadWBSMeasurementsTree(object prms)
         {
@@ -335,16 +335,16 @@ $"UNION select i.WPGID, CAST(PRV_NAME AS VARCHAR(500)) AS WPDescr, cast(p.PRV_PR
             if (prms != null) dt = dtMsrmnts;
             else
             {
-                string msc = "";
+                string sql = "";
                 if (WBSMode == WBS_WBSMode)
-                    msc = WBS_LoadWBSMeasurementsTree(prms);
+                    sql = WBS_LoadWBSMeasurementsTree(prms);
                 else if (WBSMode == GlobalStructures_WBSMode)
-                    msc = GlobalStructures_LoadWBSMeasurementsTree(prms);
-                var dtWPs = Datastore.CreateAndLoadDatatable("wps", msc, txn);
+                    sql = GlobalStructures_LoadWBSMeasurementsTree(prms);
+                var dtWPs = Datastore.CreateAndLoadDatatable("wps", sql, txn);
                 // Sums the linked values per WP. Null values are left out of the sum.
-                msc = "Select WPGID,SUM(alcPMMeasurementWPs.Value_) AS Qnt From alcPMMeasurementWPs Where (ProjGID = " +
+                sql = "Select WPGID,SUM(alcPMMeasurementWPs.Value_) AS Qnt From alcPMMeasurementWPs Where (ProjGID = " +
                                 GuidToStr(new Guid(ProjGID)) + ") and (Value_ Is Not Null) GROUP BY WPGID";
-                UpdateWBSMeasurementQnts(dtWPs, msc, "WPGID");
+                UpdateWBSMeasurementQnts(dtWPs, sql, "WPGID");
                 // The WP rows come before the measurement rows in the merged table.
                 dt = ilLIB.MergeTables(dtWPs, dtMsrmnts, true);
             }
@@ -399,12 +399,12 @@ $"UNION select i.WPGID, cast({GuidToStr(new Guid(ProjGID))} as char(16) characte
         }
         public override DataTable LoadWBS(Guid operationId, object prms, object txn = null)
         {
-            string msc = "";
+            string sql = "";
             if (WBSMode == WBS_WBSMode)
-                msc = WBS_LoadWBS(prms);
+                sql = WBS_LoadWBS(prms);
             else if (WBSMode == GlobalStructures_WBSMode)
-                msc = GlobalStructures_LoadWBS(prms);
-            return Datastore.CreateAndLoadDatatable(DataItem.diLoadWBS.ToString(), msc,txn);
+                sql = GlobalStructures_LoadWBS(prms);
+            return Datastore.CreateAndLoadDatatable(DataItem.diLoadWBS.ToString(), sql,txn);
         }
 
         public override void SaveWBS(Guid operationId, DataTable dt, object prms, object txn)
@@ -519,9 +519,9 @@ $"UNION select i.WPGID, cast({GuidToStr(new Guid(ProjGID))} as char(16) characte
         {
             // Looks for another top-level drawing with the same title in this project. The drawing
             // itself is excluded.
-            var msc = "Select DRNGGID From alcPMDrawings Where (DRNGGID <> '{0}') and (DRNGTitle = '{1}') and (DRNGProjGID = '{2}') and (DRNGDrawingGID = '{3}')";
-            msc = string.Format(msc, DRNGGID, DRNGTitle.Replace("'", "''"), ProjGID, Guid.Empty.ToString());
-            var tbl = Datastore.CreateAndLoadDatatable("Drawings", msc);
+            var sql = "Select DRNGGID From alcPMDrawings Where (DRNGGID <> '{0}') and (DRNGTitle = '{1}') and (DRNGProjGID = '{2}') and (DRNGDrawingGID = '{3}')";
+            sql = string.Format(sql, DRNGGID, DRNGTitle.Replace("'", "''"), ProjGID, Guid.Empty.ToString());
+            var tbl = Datastore.CreateAndLoadDatatable("Drawings", sql);
             return tbl.Rows.Count > 0;
         }
 
@@ -589,16 +589,16 @@ $"UNION select i.WPGID, cast({GuidToStr(new Guid(ProjGID))} as char(16) characte
                     $"Select * From alcPMProjects Where ProjCode = '{bzprcCode}'");
             // The target estimate must not already have a project.
             if(dt.Rows.Count != 0) ilLIB.MessageExceptionRsrc("ProjectCodeAlreadyExists");
-            var OriginalId = ilLIB.ReadToken("OriginalId", dsSpec.ServiceSpecificFlags, ";");
+            var originalId = ilLIB.ReadToken("OriginalId", dsSpec.ServiceSpecificFlags, ";");
             // A second service opened on the source estimate. Its InitProject creates or refreshes
             // that estimate's project and WPs before they are copied.
             var dsp = dsSpec.Duplicate(null) as DatastoreSpec;
-            dsp.ServiceSpecificFlags = ilLIB.WriteToken("EstimateId", dsSpec.ServiceSpecificFlags, OriginalId, ";");
-            var st = new Services(new ExnDataStores { Proj = dsp});
-            var newProjectGID = st.ProjectsHostServices.InitProject(operationId, Guid.Empty);
-            if (newProjectGID == Guid.Empty) ilLIB.MessageExceptionRsrc("Problem loading project");
-            var pid = Guid.NewGuid();
-            var ds = st.ProjectsHostServices.LoadProjectTables(operationId, newProjectGID, pid, "ExportingProject");
+            dsp.ServiceSpecificFlags = ilLIB.WriteToken("EstimateId", dsSpec.ServiceSpecificFlags, originalId, ";");
+            var originalServices = new Services(new ExnDataStores { Proj = dsp});
+            var originalProjGID = originalServices.ProjectsHostServices.InitProject(operationId, Guid.Empty);
+            if (originalProjGID == Guid.Empty) ilLIB.MessageExceptionRsrc("Problem loading project");
+            var newProjGID = Guid.NewGuid();
+            var ds = originalServices.ProjectsHostServices.LoadProjectTables(operationId, originalProjGID, newProjGID, "ExportingProject");
             // The copied project takes the target estimate's code and title, "(id)".
             ds.Tables[DBTbl.tbProjects.ToString()].Rows[0]["ProjCode"] = bzprcCode;
             ds.Tables[DBTbl.tbProjects.ToString()].Rows[0]["ProjTitle"] = bzprcCode;
@@ -608,12 +608,12 @@ $"UNION select i.WPGID, cast({GuidToStr(new Guid(ProjGID))} as char(16) characte
 
             // Loads the source estimate's interface rows so their WPGIDs can be kept. This keeps
             // measurement links valid in the copy.
-            var dtIntegface = Datastore.CreateAndLoadDatatable(dtIntfc,$"Select * From {dtIntfc} Where bzprcEstimateId = {ilLIB.ToInt(OriginalId, 0)}");
+            var dtInterface = Datastore.CreateAndLoadDatatable(intfcTableName,$"Select * From {intfcTableName} Where bzprcEstimateId = {ilLIB.ToInt(originalId, 0)}");
             foreach(DataRow dr in dt.Rows)
             {
                 // WBS_COPY maps the old item ids to the new ones. Rows with no match, or with more
                 // than one match, are skipped.
-                var dra = dtIntegface.Select(String.Format("BZPRCID = {0}", ilLIB.ToInt(dr["WBS_OLD_BIZPRAC_ID"], 0)));
+                var dra = dtInterface.Select(String.Format("BZPRCID = {0}", ilLIB.ToInt(dr["WBS_OLD_BIZPRAC_ID"], 0)));
                 if (dra.Length == 1)
                 {
                     // Marked as added so the save inserts them under the target estimate.
@@ -623,7 +623,7 @@ $"UNION select i.WPGID, cast({GuidToStr(new Guid(ProjGID))} as char(16) characte
                     dra[0]["BZPRCID"] = dr["WBS_NEW_BIZPRAC_ID"];
                 }
             }
-            ds.Tables.Add(dtIntegface);
+            ds.Tables.Add(dtInterface);
             SaveProjectTables(operationId, ds, "ImportingProject", null);
             return true;
         }
@@ -631,7 +631,7 @@ $"UNION select i.WPGID, cast({GuidToStr(new Guid(ProjGID))} as char(16) characte
         {
             base.SaveProjectTablesExtra(operationId, ds, prms, extraPrms, txn);
             // The interface table is saved in the same transaction as the other project tables.
-            Datastore.UpdateDB(ds.Tables[dtIntfc], dtIntfc, Datastore.GetCommands(ds.Tables[dtIntfc], dtIntfc),txn);
+            Datastore.UpdateDB(ds.Tables[intfcTableName], intfcTableName, Datastore.GetCommands(ds.Tables[intfcTableName], intfcTableName),txn);
         }
         #endregion
 
@@ -653,9 +653,9 @@ $"UNION select i.WPGID, cast({GuidToStr(new Guid(ProjGID))} as char(16) characte
             try
             {
     
-                var msc = "alcPMWPsInterfaceToBzprc_I00";
-                Datastore.DropConstraint(dtIntfc, msc);
-                Datastore.AddPrimaryKey(dtIntfc, msc, $"BZPRCESTIMATEID,WPGID");
+                var constraintName = "alcPMWPsInterfaceToBzprc_I00";
+                Datastore.DropConstraint(intfcTableName, constraintName);
+                Datastore.AddPrimaryKey(intfcTableName, constraintName, $"BZPRCESTIMATEID,WPGID");
                 Datastore.CommitTransaction(txn);
             }
             catch
