@@ -182,11 +182,11 @@ namespace bzprcHost
                 // is empty and every cost-centre WP of this estimate is removed, together with its
                 // measurement links.
                 Datastore.ExecScript(
-                    $"Delete From {intfcTableName} Where (bzprcType = 0) and (bzprcEstimateId = {EstimateId}) and (bzprcId Not In ({bzprcCostCenters(true)}))");
+                    $"Delete From {intfcTableName} Where (bzprcType = {btCostCenter}) and (bzprcEstimateId = {EstimateId}) and (bzprcId Not In ({bzprcCostCenters(true)}))");
                 // Product WPs use bzprcType 1 to 9. 0 marks cost centres and 10 marks global
                 // structures, so this range keeps the three kinds apart.
                 Datastore.ExecScript(
-                    $"Delete From {intfcTableName} Where (bzprcType > 0) and (bzprcType < {btGlobalStructures}) and (bzprcEstimateId = {EstimateId}) " +
+                    $"Delete From {intfcTableName} Where (bzprcType > {btCostCenter}) and (bzprcType < {btGlobalStructures}) and (bzprcEstimateId = {EstimateId}) " +
                     $"and (bzprcId Not In ({bzprcProducts(true)}))");
                 AddBzprcItems(dtInterface, Datastore.CreateAndLoadDatatable("temp", bzprcCostCenters(false)), true);
                 AddBzprcItems(dtInterface, Datastore.CreateAndLoadDatatable("temp", bzprcProducts(false)), false);
@@ -222,7 +222,7 @@ namespace bzprcHost
         {
             // Same pattern as the cost centres. The insert form also returns EntryType, which
             // AddBzprcItems stores as bzprcType.
-            var mid = isDelete ? "" : $" and (l.PLK_ID Not In (Select bzprcId From {intfcTableName} Where (bzprcType > 0) and (bzprcType < {btGlobalStructures}) and (bzprcEstimateId = {EstimateId})))";
+            var mid = isDelete ? "" : $" and (l.PLK_ID Not In (Select bzprcId From {intfcTableName} Where (bzprcType > {btCostCenter}) and (bzprcType < {btGlobalStructures}) and (bzprcEstimateId = {EstimateId})))";
             if (isDelete) return "select l.PLK_ID as Id from product_data p join product_link l on l.plk_recordlink = p.prd_recordlink where " + ProductsFilter + mid;
             else return "select l.PLK_ID as Id, p.prd_recordlink as PrdId, " +
                     "(CASE  WHEN p.PRD_ENTRYTYPE = 'I' THEN 1 WHEN p.PRD_ENTRYTYPE = 'P' THEN 2 WHEN p.PRD_ENTRYTYPE = 'S' THEN 3 ELSE 0 END) AS EntryType " +
@@ -290,7 +290,7 @@ $"cast('{Guid.Empty}' as char(16) character set octets) AS ObjParentGID, CAST('0
 $"cast(Null as double precision) as Qnt, " +
 $"cast('{Guid.Empty}' as char(16) character set octets) as MSRMNTGID, cast('{Guid.Empty}' as char(16) character set octets) as SheetGID, cast('{Guid.Empty}' as char(16) character set octets) as MSRMNTMCGID, cast('{Guid.Empty}' as char(16) character set octets) as MSRMNTOwnerGID, " +
 $"0 as MSRMNTColor, 0 as MeasurementVisible, 0 as MSRMNTType, cast('' as varchar(20)) as MSRMNTLabel, " +
-$"0 as WIType " +
+$"{btCostCenter} as WIType " +
 $"from costcentres c JOIN ALCPMWPSINTERFACETOBZPRC i ON (i.BZPRCTYPE = {btCostCenter}) and (i.BZPRCID = c.COS_ID) and " +
 $"(i.BZPRCESTIMATEID = {EstimateId}) " +
 $"WHERE c.COS_QLINKCODE = {EstimateId} " +
@@ -362,7 +362,7 @@ $"UNION select i.WPGID, CAST(PRV_NAME AS VARCHAR(500)) AS WPDescr, cast(p.PRV_PR
             return
 $"select i.WPGID,  cast({GuidToStr(new Guid(ProjGID))} as char(16) character set octets) as WPProjGID, c.cos_name AS WPDescr,  " +
 $"cast('' as varchar(10)) as WPUnit,  cast(null as double precision) as WPPrice, cast('{Guid.Empty}' as char(16) character set octets) " +
-        $"AS ObjParentGID, CAST('0002' AS VARCHAR(4)) AS ObjType, c.COS_ID AS ObjPos, cast('' as varchar(50)) as WPCode,  0 as WIType from costcentres c JOIN " +
+        $"AS ObjParentGID, CAST('0002' AS VARCHAR(4)) AS ObjType, c.COS_ID AS ObjPos, cast('' as varchar(50)) as WPCode,  {btCostCenter} as WIType from costcentres c JOIN " +
         $"ALCPMWPSINTERFACETOBZPRC i ON (i.BZPRCTYPE = {btCostCenter}) and (i.BZPRCID = c.COS_ID) and (i.BZPRCESTIMATEID = {EstimateId}) " +
         $"WHERE c.COS_QLINKCODE = {EstimateId} {filter}" +
 "UNION " +
