@@ -98,7 +98,7 @@ namespace bzprcHost
             if (!isUserServer || !checkUsersAllowed)
                 return;
 
-            DataTable dtCCUsers = ControlAccessDatastore.CreateAndLoadDatatable("UsersLogged", String.Format("Select count(*) From alcUL Where ULFlag = 0"));
+            DataTable dtCCUsers = ControlAccessDatastore.CreateAndLoadDatatable("UsersLogged", "Select count(*) From alcUL Where ULFlag = 0");
             // The count already includes this user's row, so the check is "greater than" the
             // licensed number: with a limit of 5, the sixth login fails.
             if (Convert.ToInt32(dtCCUsers.Rows[0][0]) > LicenseController.LicCtrl.PrdctInfo.GetConcurrentUsersNo())
@@ -152,10 +152,9 @@ namespace bzprcHost
         {            
             base.Initialize();
 
-            ILStandardLIB.ApplicationFlags appFlags = ilLIB.AppFlags;
             // Starts with the empty GID so logout and keep-alive do nothing until AutoUserLogIn
             // sets a real user.
-            appFlags.UserGID = Guid.Empty.ToString();
+            ilLIB.AppFlags.UserGID = Guid.Empty.ToString();
             ilLIB.AppFlags.IsStandAlone = false;
             ilLIB.AppFlags.DisableUserLogin = true;
             ilLIB.AppFlags.ShowServerName = false;
@@ -251,11 +250,11 @@ namespace bzprcHost
         {
             // A null ULLA is replaced by DateTime.MinValue, so users never seen alive count as
             // idle; Abs also drops rows stamped more than 2 minutes in the future.
-            String sqlUsers = "Select ULGID From alcUL Where Abs(Datediff(MINUTE,COALESCE(ULLA,CAST('{0}' as TIMESTAMP)),current_timestamp(0))) > 2";
-            String sqlUsers1 = String.Format(System.Globalization.CultureInfo.InvariantCulture, sqlUsers, DateTime.MinValue.Date);
+            String sqlUsers = String.Format(System.Globalization.CultureInfo.InvariantCulture,
+                "Select ULGID From alcUL Where Abs(Datediff(MINUTE,COALESCE(ULLA,CAST('{0}' as TIMESTAMP)),current_timestamp(0))) > 2", DateTime.MinValue.Date);
             // Locks are deleted before the users, because the subquery finds the idle users
             // through alcUL.
-            String sql = String.Format("Delete From alcObjectsInUse Where UserId in ({0}) GO\r Delete From alcUL Where ULGID in ({0})", sqlUsers1);
+            String sql = String.Format("Delete From alcObjectsInUse Where UserId in ({0}) GO\r Delete From alcUL Where ULGID in ({0})", sqlUsers);
             ControlAccessDatastore.ExecMultipleScripts(sql);
         }
     }

@@ -36,7 +36,7 @@ namespace bzprcHost
         /// Read from the service flags on every access. A missing or non-numeric token gives 0,
         /// which is WBS mode.
         /// </summary>
-        int WBSMode { get { return ilLIB.s2i(ilLIB.ReadToken("WBSMode", dsSpec.ServiceSpecificFlags, ";"),(int)WBS_WBSMode); } }
+        int WBSMode { get { return ilLIB.s2i(ilLIB.ReadToken("WBSMode", dsSpec.ServiceSpecificFlags, ";"),WBS_WBSMode); } }
         string GlobalStructuresFilter
         {
             get
@@ -138,8 +138,7 @@ namespace bzprcHost
             // Inserts the tree root row first and then the project row, as two scripts separated
             // by GO.
             SetProjGID(projGID);
-            string cmds;
-            cmds =
+            string cmds =
                 $"Insert Into alcTMTrees (ObjGID,ObjType,ObjParentGID,ObjTreeRootGID,ObjPos,ObjTreeModificationCntr) Values ('{ProjGID}','A001','{Guid.Empty}','{ProjGID}',1,1)" +
                 " GO\n" +
                 $"Insert Into alcPMProjects (ProjGID,ProjCode,ProjTitle,ProjType) Values ('{ProjGID}','{SqlStr(code)}','{SqlStr(title)}',0)";
