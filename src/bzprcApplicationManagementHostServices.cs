@@ -185,16 +185,21 @@ namespace bzprcHost
                 txn = con.BeginTransaction();
 
                 // If taking the global lock fails, the transaction is rolled back and the
-                // connection closed before rethrowing, so no connection is left open.
+                // connection closed, even if the rollback throws, so no connection is left open.
                 this.SetGlobalLock(txn);
             }
             catch
             {
-                if (txn != null)
-                    txn.Rollback();
-
-                if (con != null)
-                    con.Close();
+                try
+                {
+                    if (txn != null)
+                        txn.Rollback();
+                }
+                finally
+                {
+                    if (con != null)
+                        con.Close();
+                }
 
                 throw;
             }
@@ -209,17 +214,23 @@ namespace bzprcHost
             {
                 try
                 {
-                    // Commit, dispose and close run in finally so the connection is released even
-                    // if removing the lock throws.
+                    // Commit, dispose and close run in finally, and close in its own, so the
+                    // connection is released even if removing the lock or the commit throws.
                     this.RemoveGlobalLock(txn);
                 }
                 finally
                 {
                     FirebirdSql.Data.FirebirdClient.FbConnection con = (txn as FirebirdSql.Data.FirebirdClient.FbTransaction).Connection;
 
-                    (txn as FirebirdSql.Data.FirebirdClient.FbTransaction).Commit();
-                    (txn as FirebirdSql.Data.FirebirdClient.FbTransaction).Dispose();
-                    con.Close();
+                    try
+                    {
+                        (txn as FirebirdSql.Data.FirebirdClient.FbTransaction).Commit();
+                        (txn as FirebirdSql.Data.FirebirdClient.FbTransaction).Dispose();
+                    }
+                    finally
+                    {
+                        con.Close();
+                    }
                 }
             }
         }
@@ -231,17 +242,23 @@ namespace bzprcHost
             {
                 try
                 {
-                    // Rollback and close run in finally so the connection is released even if
-                    // removing the lock throws.
+                    // Rollback and close run in finally, and close in its own, so the connection
+                    // is released even if removing the lock or the rollback throws.
                     this.RemoveGlobalLock(txn);
                 }
                 finally
                 {
                     FirebirdSql.Data.FirebirdClient.FbConnection con = (txn as FirebirdSql.Data.FirebirdClient.FbTransaction).Connection;
 
-                    (txn as FirebirdSql.Data.FirebirdClient.FbTransaction).Rollback();
-                    (txn as FirebirdSql.Data.FirebirdClient.FbTransaction).Dispose();
-                    con.Close();
+                    try
+                    {
+                        (txn as FirebirdSql.Data.FirebirdClient.FbTransaction).Rollback();
+                        (txn as FirebirdSql.Data.FirebirdClient.FbTransaction).Dispose();
+                    }
+                    finally
+                    {
+                        con.Close();
+                    }
                 }
             }
         }

@@ -309,13 +309,14 @@ namespace HostServices
             try
             {
                 ControlAccessDatastore.ExecScript("Insert Into alcObjectsInUse (ObjGID, UserId) Values (@p0, @p1)", txn, objGID, UserId);
-                CommitObjectsTrans(txn, true);
             }
             catch
             {
                 RollbackObjectsTrans(txn, true);
                 throw;
             }
+            // Commit ends the transaction and closes its connection, even when it throws.
+            CommitObjectsTrans(txn, true);
         }
 
         public abstract void UserLogin(string userGID, bool checkUsersAllowed);
